@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Telbezo.Identity.TokenClient;
+using Telbezo.Identity.TokenClient.U2F;
 
 namespace Telbezo.Identity.TokenClient.Example
 {
@@ -55,6 +56,20 @@ namespace Telbezo.Identity.TokenClient.Example
                 Console.Write("one-time code: ");
                 otp.Otp = Console.ReadLine();
                 return await client.Login(otp);
+            }
+            if (secondFactor.Challenges.OfType<U2FChallenge>().FirstOrDefault() is U2FChallenge u2f)
+            {
+                Console.WriteLine("touch your U2F key");
+                foreach (var authChallenge in u2f.GetAuthChallenges())
+                {
+                    var (rc, response) = new U2fAuthenticate().Authenticate(authChallenge);
+                    Console.WriteLine($"key {authChallenge.KeyHandle}: {rc}");
+                    if (rc == U2FH_RC.U2FH_OK)
+                    {
+                        u2f.DeviceResponse = new U2FChallenge.U2FDeviceResponse { ClientData = response.ClientData, KeyHandle = response.KeyHandle, SignatureData = response.SignatureData };
+                        return await client.Login(u2f);
+                    }
+                }
             }
             return secondFactor;
         }
