@@ -39,6 +39,7 @@ namespace Telbezo.Identity.TokenClient.Example
             {
                 case TokenClientSucceededResult succeeded:
                     foreach (var value in succeeded.Values) Console.WriteLine($"{value.Key}: {value.Value}");
+                    Console.WriteLine($"cookie stored: {succeeded.SetCookie()}");
                     return 0;
                 case TokenClientFailedResult failed:
                     Console.WriteLine($"failed: {failed.Reason}");
