@@ -403,8 +403,8 @@ public class LoginControl : Control
 
         if (!ct.IsCancellationRequested && tokenClientResult == null && (hasFido2 || hasU2f))
         {
-            // Without the WebAuthn API only the U2F path exists, so a FIDO2-only challenge reaches
-            // UseU2f with a null U2F challenge.
+            // Without the WebAuthn API only the U2F path exists; a FIDO2-only challenge then gets no
+            // result and ends as "Login failed".
             if (HasWebAuthnApi)
             {
                 if (hasFido2)
@@ -416,7 +416,7 @@ public class LoginControl : Control
                     tokenClientResult = await UseWebAuthn(u2fChallenge!, ct);
                 }
             }
-            else
+            else if (hasU2f)
             {
                 tokenClientResult = await UseU2f(u2fChallenge!, ct);
             }
@@ -480,7 +480,7 @@ public class LoginControl : Control
                 u2fChallenge.DeviceResponse = new U2FChallenge.U2FDeviceResponse()
                 {
                     AuthenticatorData = Utils.ByteArrayToBase64String(webAuthnResponse.Response.Response.AuthenticatorData),
-                    KeyHandle = Utils.ByteArrayToBase64String(webAuthnResponse.Response.Id),
+                    KeyHandle = Utils.ByteArrayToBase64String(webAuthnResponse.Response.RawId),
                     SignatureData = Utils.ByteArrayToBase64String(webAuthnResponse.Response.Response.Signature),
                     ClientData = Utils.ByteArrayToBase64String(webAuthnResponse.Response.Response.ClientDataJson),
                 };
