@@ -1,9 +1,9 @@
-using System;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Fido2NetLib;
+using Telbezo.Identity.TokenClient.U2F;
 using Xunit;
 
 namespace Telbezo.Identity.TokenClient.Tests
@@ -14,13 +14,7 @@ namespace Telbezo.Identity.TokenClient.Tests
 
         public SignInTests(IdentityServerFixture server) => _server = server;
 
-        internal static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-        internal static JsonElement JwtPayload(string jwt)
-        {
-            var part = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            return JsonDocument.Parse(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '='))).RootElement;
-        }
+        internal static JsonElement JwtPayload(string jwt) => JsonDocument.Parse(Utils.Base64StringToByteArray(jwt.Split('.')[1])).RootElement;
 
         internal static void AssertSignedIn(TokenClientResult result, string user, string tenant)
         {
@@ -85,20 +79,20 @@ namespace Telbezo.Identity.TokenClient.Tests
             Assert.Equal("a2V5LWhhbmRsZS1vZi1kYXZlcy11MmYta2V5", Assert.Single(u2f.Keys).KeyHandle);
             var fido = Assert.IsType<FidoChallenge>(offered.Challenges[1]);
             var options = AssertionOptions.FromJson(fido.OptionsFido2);
-            Assert.Equal(u2f.Challenge, Base64Url(options.Challenge));
+            Assert.Equal(u2f.Challenge, Utils.ByteArrayToBase64String(options.Challenge));
             Assert.Equal(_server.Url, AssertionOptions.FromJson(fido.OptionsU2f).Extensions.AppID);
 
             var credential = options.AllowCredentials[0].Id;
             fido.Response = new AuthenticatorAssertionRawResponse
             {
-                Id = Base64Url(credential),
+                Id = Utils.ByteArrayToBase64String(credential),
                 RawId = credential,
                 Type = Fido2NetLib.Objects.PublicKeyCredentialType.PublicKey,
                 Response = new AuthenticatorAssertionRawResponse.AssertionResponse
                 {
                     AuthenticatorData = new byte[37],
                     Signature = new byte[64],
-                    ClientDataJson = Encoding.UTF8.GetBytes($"{{\"type\":\"webauthn.get\",\"challenge\":\"{Base64Url(options.Challenge)}\",\"origin\":\"{_server.Url}\"}}"),
+                    ClientDataJson = Encoding.UTF8.GetBytes($"{{\"type\":\"webauthn.get\",\"challenge\":\"{Utils.ByteArrayToBase64String(options.Challenge)}\",\"origin\":\"{_server.Url}\"}}"),
                 },
             };
             AssertSignedIn(await client.Login(fido), "dave", "main");
