@@ -58,9 +58,13 @@ namespace Telbezo.Identity.TokenClient.U2F
                     Marshal.FreeHGlobal(responseLen);
                     Marshal.FreeHGlobal(u2fhDevs);
                     Marshal.FreeHGlobal(max);
+                    U2fHost.u2fh_global_done();
                 }
             }
-            U2fHost.u2fh_global_done();
+            else
+            {
+                U2fHost.u2fh_global_done();
+            }
             return (ret, u2fResponse);
         }
     }

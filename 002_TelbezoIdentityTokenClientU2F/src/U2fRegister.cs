@@ -79,11 +79,15 @@ namespace Telbezo.Identity.TokenClient.U2F
                     Marshal.FreeHGlobal(responseLen);
                     Marshal.FreeHGlobal(u2fhDevs);
                     Marshal.FreeHGlobal(max);
+                    //Called once after all fido2 usage.
+                    U2fHost.u2fh_global_done();
                 }
 
             }
-            //Called once after all fido2 usage.
-            U2fHost.u2fh_global_done();
+            else
+            {
+                U2fHost.u2fh_global_done();
+            }
             return (ret, registrationRespose);
         }
 
