@@ -254,8 +254,7 @@ public class LoginControl : Control
         string? username = _usernameControl?.Text;
         if (!string.IsNullOrEmpty(username))
         {
-            // A short pause before the request; the tenant list is cleared only after it, just
-            // before the new entries are added.
+            // A short pause before the request; the tenant list is cleared only after it.
             await Task.Delay(100);
             _tenants.Clear();
             using (var client = new HttpClient())
@@ -264,6 +263,14 @@ public class LoginControl : Control
                 // would create before "api".
                 var url = $"{TokenClient!.Address}/api/info/tenants/{username}".Replace("//api", "/api");
                 var s = await client.GetStringAsync(url);
+                // A lookup that overlapped this one may have filled the list meanwhile; a reply for
+                // a user name no longer in the box is dropped, and the list is emptied again just
+                // before the new entries are added.
+                if (username != _usernameControl?.Text)
+                {
+                    return;
+                }
+                _tenants.Clear();
                 if (!string.IsNullOrEmpty(s))
                 {
                     // Every quoted run of word characters in the reply is taken as a tenant name,
@@ -305,15 +312,15 @@ public class LoginControl : Control
         {
             return;
         }
-        // A click can come before the tenant lookup started on focus loss has finished; awaiting
-        // it keeps Login from reading a Tenant that SetTenants is about to reset or replace.
-        if (_setTenantTasks != null && !_setTenantTasks.IsCompleted)
-        {
-            await _setTenantTasks;
-        }
         _cts = new CancellationTokenSource();
         try
         {
+            // A click can come before the tenant lookup started on focus loss has finished; awaiting
+            // it keeps Login from reading a Tenant that SetTenants is about to reset or replace.
+            if (_setTenantTasks != null && !_setTenantTasks.IsCompleted)
+            {
+                await _setTenantTasks;
+            }
             TokenClientResult? tokenClientResult = null;
             using (new IsBusyToken(this))
             {
@@ -352,6 +359,12 @@ public class LoginControl : Control
                 return;
             }
             TokenClientResult = tokenClientResult ?? new TokenClientFailedResult("Login failed");
+        }
+        catch (Exception ex) when (!_cts.IsCancellationRequested)
+        {
+            // An error from the tenant lookup or the token client, such as a network failure,
+            // ends as a failed result carrying its message.
+            TokenClientResult = new TokenClientFailedResult(ex.Message);
         }
         finally
         {
