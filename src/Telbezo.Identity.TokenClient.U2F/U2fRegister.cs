@@ -51,10 +51,9 @@ namespace Telbezo.Identity.TokenClient.U2F
 
                             if (ret == 0)
                             {
-                                int resul1 = Marshal.ReadInt32(responseLen);
                                 // Reads exactly the returned length, so the string does not depend
                                 // on a terminating zero.
-                                var responseJSON = Marshal.PtrToStringAnsi(response, resul1);
+                                var responseJSON = Marshal.PtrToStringAnsi(response, Marshal.ReadInt32(responseLen));
                                 // On an empty string the response stays null while the returned
                                 // code is still zero.
                                 if (!string.IsNullOrEmpty(responseJSON))

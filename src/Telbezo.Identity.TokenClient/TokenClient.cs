@@ -86,7 +86,7 @@ namespace Telbezo.Identity.TokenClient
             var content = new FormUrlEncodedContent(challenge.GetKVP().ToArray());
             var response = await _client.PostAsync(challenge.Action, content);
 
-            var result = await ProcessRespoonse(response);
+            var result = await ProcessResponse(response);
             // Null means no analyser recognised the final response.
             if (result != null) return result;
             // is the request failed
@@ -97,7 +97,7 @@ namespace Telbezo.Identity.TokenClient
         /// Redirects are followed until a response yields some other result, and a success with
         /// "data" is exchanged for tokens.
         /// </summary>
-        private async Task<TokenClientResult> ProcessRespoonse(HttpResponseMessage response)
+        private async Task<TokenClientResult> ProcessResponse(HttpResponseMessage response)
         {
             TokenClientResult result = null;
             foreach (var analyser in _messageAnalysers)
@@ -113,15 +113,13 @@ namespace Telbezo.Identity.TokenClient
                 {
                     // Each hop runs the whole analyser chain again through the recursive call.
                     var nextResponse = await _client.GetAsync(redirect.Url);
-                    result = await ProcessRespoonse(nextResponse);
-                    return result;
+                    return await ProcessResponse(nextResponse);
                 }
                 catch (Exception ex)
                 {
                     // An exception from this hop or any later one ends the chain as a failure that
                     // carries the exception message.
-                    result = new TokenClientFailedResult(ex.Message);
-                    return result;
+                    return new TokenClientFailedResult(ex.Message);
                 }
             }
 
@@ -135,8 +133,7 @@ namespace Telbezo.Identity.TokenClient
 
                 if (oidcResult.IsError)
                 {
-                    result = new TokenClientFailedResult(oidcResult.Error);
-                    return result;
+                    return new TokenClientFailedResult(oidcResult.Error);
                 }
 
                 // With no access token, the original succeeded result, still holding "data", is
@@ -152,8 +149,7 @@ namespace Telbezo.Identity.TokenClient
                     if (!String.IsNullOrEmpty(oidcResult.IdentityToken)) resultValues.Add("id_token", oidcResult.IdentityToken);
                     if (!String.IsNullOrEmpty(oidcResult.RefreshToken)) resultValues.Add("refresh_token", oidcResult.RefreshToken);
 
-                    result = new TokenClientSucceededResult(resultValues);
-                    return result;
+                    return new TokenClientSucceededResult(resultValues);
                 }
             }
             return result;
@@ -192,10 +188,9 @@ namespace Telbezo.Identity.TokenClient
 
         private async Task<string> GetAuthorizeUrl()
         {
-            var state = await GetOidcClient().PrepareLoginAsync();
             // Kept so that ProcessResponseAsync can later check the response against this same
             // login request.
-            _state = state;
+            _state = await GetOidcClient().PrepareLoginAsync();
             return _state.StartUrl;
         }
 
