@@ -22,7 +22,7 @@ public class LoginControl : Control
 {
     private const string DefaultTenant = "- Standard -";
     private readonly int _timeout = 20000;
-    private Task? _setTenantTasks = null;
+    private Task? _setTenantsTask = null;
 
     private TextBox? _usernameControl = null;
     private PasswordBox? _passwordControl = null;
@@ -176,7 +176,7 @@ public class LoginControl : Control
             // keystroke; the task is kept so Login can wait for it.
             userName.LostKeyboardFocus += (s, e) =>
             {
-                _setTenantTasks = SetTenants();
+                _setTenantsTask = SetTenants();
             };
         }
         if (GetTemplateChild("Password") is PasswordBox password)
@@ -250,7 +250,7 @@ public class LoginControl : Control
     {
         // The tenant is reset at the start of every lookup, so a tenant picked for a previous user
         // name never carries over.
-        Tenant = string.Empty; ;
+        Tenant = string.Empty;
         string? username = _usernameControl?.Text;
         if (!string.IsNullOrEmpty(username))
         {
@@ -317,9 +317,9 @@ public class LoginControl : Control
         {
             // A click can come before the tenant lookup started on focus loss has finished; awaiting
             // it keeps Login from reading a Tenant that SetTenants is about to reset or replace.
-            if (_setTenantTasks != null && !_setTenantTasks.IsCompleted)
+            if (_setTenantsTask != null && !_setTenantsTask.IsCompleted)
             {
-                await _setTenantTasks;
+                await _setTenantsTask;
             }
             TokenClientResult? tokenClientResult = null;
             using (new IsBusyToken(this))
@@ -391,11 +391,11 @@ public class LoginControl : Control
             // offered; with only one key kind it is skipped and that key is used directly.
             if (otpchallenge != null || hasU2f && hasFido2)
             {
-                tokenClientResult = await OtpOrMultipeChoice(otpchallenge, hasU2f, hasFido2, ct);
+                tokenClientResult = await OtpOrMultipleChoice(otpchallenge, hasU2f, hasFido2, ct);
                 if (tokenClientResult is TokenClientCommandResult x)
                 {
                     // A command result carries the label of the chosen button, so the label texts
-                    // set in OtpOrMultipeChoice must keep containing "U2f" and "Fido2" or the
+                    // set in OtpOrMultipleChoice must keep containing "U2f" and "Fido2" or the
                     // choice is lost and the result stays a command result.
                     if (x.Label.Contains("U2f"))
                     {
@@ -478,15 +478,15 @@ public class LoginControl : Control
         // or a false first item all give null and end this second factor without a result.
         var winner = tasks
             .Where(x => x.Task.Status == TaskStatus.RanToCompletion && x.Task.Result.Item1)
-            .Select(x => new { x.Entry, ResponseExists = x.Task.Result.Item2 }).FirstOrDefault();
+            .Select(x => new { x.Entry, Response = x.Task.Result.Item2 }).FirstOrDefault();
 
         // Covers both no winner and a winner without a response object.
-        if (winner?.ResponseExists == null)
+        if (winner?.Response == null)
         {
             return null;
         }
 
-        if (winner.ResponseExists is WebAuthnReponse webAuthnResponse)
+        if (winner.Response is WebAuthnReponse webAuthnResponse)
         {
             if (challenge is U2FChallenge u2fChallenge)
             {
@@ -529,14 +529,14 @@ public class LoginControl : Control
 
         var winner = tasks
             .Where(x => x.Task.Status == TaskStatus.RanToCompletion && x.Task.Result.Item1)
-            .Select(x => new { x.Entry, ResponseExists = x.Task.Result.Item2 }).FirstOrDefault();
+            .Select(x => new { x.Entry, Response = x.Task.Result.Item2 }).FirstOrDefault();
 
-        if (winner?.ResponseExists == null)
+        if (winner?.Response == null)
         {
             return null;
         }
 
-        if (winner.ResponseExists is U2fResponse u2fResponse)
+        if (winner.Response is U2fResponse u2fResponse)
         {
             u2fChallenge.DeviceResponse = new U2FChallenge.U2FDeviceResponse()
             {
@@ -552,7 +552,7 @@ public class LoginControl : Control
         return null;
     }
 
-    private async Task<TokenClientResult?> OtpOrMultipeChoice(OTPChallenge? otpchallenge, bool hasU2f, bool hasFido2, CancellationToken ct)
+    private async Task<TokenClientResult?> OtpOrMultipleChoice(OTPChallenge? otpchallenge, bool hasU2f, bool hasFido2, CancellationToken ct)
     {
         if (otpchallenge != null || (hasU2f && hasFido2))
         {

@@ -37,7 +37,7 @@ namespace Telbezo.Identity.TokenClient
         {
             // ".+?" needs at least one character of inner text, so an empty paragraph never
             // matches and the result is empty.
-            var reP = @"<p(?<attributes>.*?)>(?<innterText>.+?)</p>";
+            var reP = @"<p(?<attributes>.*?)>(?<innerText>.+?)</p>";
             var id_attr = $"id=\"{id}\"";
 
             var pTagMatches = new Regex(reP).Matches(html);
@@ -46,7 +46,7 @@ namespace Telbezo.Identity.TokenClient
                 var attr = pTagMatch.Groups["attributes"].Value;
                 if (new Regex(id_attr).IsMatch(attr))
                 {
-                    return pTagMatch.Groups["innterText"].Value;
+                    return pTagMatch.Groups["innerText"].Value;
                 }
             }
 

@@ -29,10 +29,10 @@ namespace Telbezo.Identity.TokenClient.MessageAnalysers
             {
                 // For a redirect the reason is read from the request's own query, not from the
                 // Location header.
-                var falseError = response.RequestMessage.RequestUri.Query;
+                var requestQuery = response.RequestMessage.RequestUri.Query;
                 // "[&|?]" also accepts a literal "|" before "reason".
                 var reError = new Regex(@"[&|?]reason=(?<reason>([^&]*))", RegexOptions.IgnoreCase);
-                var errorMatch = reError.Match(falseError);
+                var errorMatch = reError.Match(requestQuery);
                 if (errorMatch.Success)
                 {
                     return new TokenClientFailedResult(WebUtility.UrlDecode(errorMatch.Groups["reason"].Value));
